@@ -20,16 +20,24 @@ namespace DuoPinball.Tests
         public ProgramTests() => link = Path.Combine(dir, "pinball.tty");
 
         static string FindRoot(string path) =>
-            File.Exists(Path.Combine(path, "stubs", "Win32_SerialPort.tsv")) ? path : FindRoot(Path.GetDirectoryName(path));
+            File.Exists(Path.Combine(path, "stubs", "controller.py")) ? path : FindRoot(Path.GetDirectoryName(path));
 
         Started Program(string table)
         {
             string file = Path.Combine(dir, "ports.tsv");
             if (table != null) File.WriteAllText(file, table);
-            return new Started("dotnet", typeof(DuoPinball.Program).Assembly.Location, ("WIN32_SERIALPORT", file));
+            return new Started("dotnet", typeof(DuoPinball.Program).Assembly.Location,
+                ("WIN32_SERIALPORT", file), ("LD_PRELOAD", Path.Combine(Root, "stubs", "carrier.so")));
         }
 
         string Controller => Plain + link + "\tBTHENUM\\{00001101-0000-1000-8000-00805F9B34FB}_VID&00010039_PID&5035\\0\tCOM5\n";
+
+        Started StartController()
+        {
+            var controller = new Started("python3", "stubs/controller.py " + link);
+            for (int i = 0; i < 200 && !File.Exists(link); i++) Thread.Sleep(50);
+            return controller;
+        }
 
         [Fact]
         public void StartPutsConnectedPadAtRest()
@@ -68,6 +76,48 @@ namespace DuoPinball.Tests
             Assert.Matches(@"^\r\nLog Entry : .+ .+\r?\n  :\r?\n  :Connected\r?\n-+\r?\n$", writer.ToString());
         }
 
+        [Fact]
+        public void FlippersPressTriggers()
+        {
+            using var controller = StartController();
+            using var program = Program(Controller);
+            program.Expect(program.Output, "Connected!");
+            controller.Send("lrbn");
+            program.Expect(program.Error, AtRest + "LeftTrigger 255\nRightTrigger 0\nRightTrigger 255\nLeftTrigger 0\n"
+                + "LeftTrigger 255\nRightTrigger 255\nLeftTrigger 0\nRightTrigger 0\n");
+            program.Expect(program.Output, "| Left Flipper           | Left Trigger Fully Depressed  |",
+                "| Right Flipper          | Right Trigger Fully Depressed |",
+                "| Both Flippers          | Left & Right Triggers Pressed |",
+                "| Flippers Released      | Left & Right Trigger Released |");
+        }
+
+        [Fact]
+        public void LauncherMovesRightStickAndStrayByteChangesNothing()
+        {
+            using var controller = StartController();
+            using var program = Program(Controller);
+            program.Expect(program.Output, "Connected!");
+            controller.Send("3x0");
+            program.Expect(program.Error, AtRest + "RightThumbY -1536\nRightThumbY 0\n");
+            program.Expect(program.Output, "| Ball Launcher 3\t   |     Right Stick Y Axis -1536  |",
+                "| Ball Launcher Button   |     Right Stick Released      |");
+        }
+
+        [Fact]
+        public void SleepingControllerIsSearchedAgainAndReconnected()
+        {
+            using var program = Program(Controller);
+            using (var controller = StartController())
+            {
+                program.Expect(program.Output, "Connected!");
+                controller.Send("q");
+                program.Expect(program.Output, "Connected!", "Duo Pinball fell asleep, out of range or battery failure.",
+                    "Searching for Duo Pinball", "No response!");
+            }
+            using var back = StartController();
+            program.Expect(program.Output, "Connected!", "fell asleep", "Connected!");
+        }
+
         public void Dispose() => Directory.Delete(dir, true);
 
         sealed class Started : IDisposable
@@ -93,6 +143,12 @@ namespace DuoPinball.Tests
                 int c;
                 while ((c = reader.Read()) >= 0) lock (into) into.Append((char)c);
             }) { IsBackground = true }.Start();
+
+            public void Send(string keys)
+            {
+                process.StandardInput.Write(keys);
+                process.StandardInput.Flush();
+            }
 
             // Waits until the texts stand in this order in what the process printed.
             public void Expect(StringBuilder printed, params string[] texts)
