@@ -57,8 +57,8 @@ namespace DuoPinball.Tests
         public void WithoutControllerPortSearchesAgain()
         {
             using var program = Program(Plain);
-            program.Expect(program.Output, "Unable to find the Duo Pinball COM port", "Searching for Duo Pinball", "Unable to find");
-            Assert.DoesNotContain("ID found", program.Output.ToString());
+            Assert.DoesNotContain("ID found",
+                program.Expect(program.Output, "Unable to find the Duo Pinball COM port", "Searching for Duo Pinball", "Unable to find"));
         }
 
         [Fact]
@@ -150,19 +150,20 @@ namespace DuoPinball.Tests
                 process.StandardInput.Flush();
             }
 
-            // Waits until the texts stand in this order in what the process printed.
-            public void Expect(StringBuilder printed, params string[] texts)
+            // Waits until the texts stand in this order in what the process printed, and returns that.
+            public string Expect(StringBuilder printed, params string[] texts)
             {
+                string text = "";
                 for (int i = 0; i < 300; i++, Thread.Sleep(50))
                 {
-                    string text;
                     lock (printed) text = printed.ToString();
                     int at = 0;
                     foreach (string expected in texts)
                         if (at >= 0 && (at = text.IndexOf(expected, at, StringComparison.Ordinal)) >= 0) at += expected.Length;
-                    if (at >= 0) return;
+                    if (at >= 0) return text;
                 }
-                Assert.Fail("Not printed in order: " + string.Join(" | ", texts) + "\nPrinted:\n" + printed);
+                Assert.Fail("Not printed in order: " + string.Join(" | ", texts) + "\nPrinted:\n" + text);
+                return text;
             }
 
             public void Dispose()
