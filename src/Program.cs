@@ -15,6 +15,9 @@ namespace DuoPinball
         static IXbox360Controller controller;
         public static int timer;
         public static bool debug = false;
+        // Received characters not yet handled: the start of a frame that is split across data
+        // events, or the frames after the first when several arrive together
+        static string received = "";
 
         public static void Main()
         {
@@ -34,9 +37,9 @@ namespace DuoPinball
             controller.SetSliderValue(Xbox360Slider.LeftTrigger, 0);
             controller.SetSliderValue(Xbox360Slider.RightTrigger, 0);
 
-            // ConnectDuo blocks here for the life of the program, because each failure starts a
-            // new connection attempt.
-            ConnectDuo();
+            // ConnectDuo returns after each failure, and this loop starts a new connection attempt
+            // for the life of the program.
+            while (true) ConnectDuo();
         }
 
         public static void ConnectDuo()
@@ -45,7 +48,11 @@ namespace DuoPinball
             timer = 0;
 
             // returns serial Port for "duo" or "custom"
-            SerialPort sp = ConnectSerial(FindDuo());
+            // A failure to find or open it has been reported, and this attempt ends
+            string portName = FindDuo();
+            if (portName == "") return;
+            SerialPort sp = ConnectSerial(portName);
+            if (!sp.IsOpen) return;
 
             // Clear console screen
             Console.Clear();
@@ -62,7 +69,7 @@ namespace DuoPinball
                 // Only output in debug mode, otherwise it is constantly spewing out
                 if (debug == true) { Console.Write(timer.ToString() + " " + sp.CDHolding.ToString() + "\r"); }
 
-                timer++;
+                Interlocked.Increment(ref timer);
             }
 
             // Fallback is called here
@@ -71,14 +78,13 @@ namespace DuoPinball
         }
 
         /// <summary>
-        /// Failure calls ConnectDuo again, which can call Failure again. Reconnection therefore
-        /// nests one call deeper on every retry and never returns to the caller.
+        /// Failure reports an error and returns; the caller ends its connection attempt and Main
+        /// starts the next one.
         /// </summary>
         public static void Failure(string error)
         {
             Console.WriteLine(error);
             Thread.Sleep(1000); // Give use time to read error
-            ConnectDuo();
         }
 
         public static String FindDuo()
@@ -91,8 +97,9 @@ namespace DuoPinball
             // Look for the Duo Pinball device ID
             try
             {
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceID,PNPDeviceID,Caption from Win32_SerialPort");
-                foreach (ManagementObject queryObj in Searcher.Get())
+                using ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceID,PNPDeviceID,Caption from Win32_SerialPort");
+                using ManagementObjectCollection results = Searcher.Get();
+                foreach (ManagementObject queryObj in results)
                 {
                     // A port is matched by a fragment of its Plug and Play device ID, and the
                     // first match is used. Other serial ports are skipped.
@@ -126,8 +133,7 @@ namespace DuoPinball
                 return PortName;
             }
 
-            // This line is reached only after Failure returns, which happens only once the nested
-            // reconnect chain unwinds.
+            // Reached only after Failure has reported that no port was found.
             return "";
         }
 
@@ -153,8 +159,7 @@ namespace DuoPinball
             }
             catch (Exception)
             {
-                // Failure reconnects before this port is disposed. The unopened port is still
-                // returned to the caller after that chain unwinds.
+                // Failure reports it, and the unopened port is disposed and returned to the caller.
                 Failure("No response!\r\n\nDevice may be asleep or crashed, try pressing a flipper button to wake it up.\n\rIf the problem persists try removing and reinserting the batteries.");
                 sp.Dispose();
             }
@@ -168,7 +173,16 @@ namespace DuoPinball
             timer = 0;
 
             SerialPort sp = (SerialPort)sender;
-            char[] buffer = sp.ReadExisting().ToCharArray();
+            received += sp.ReadExisting();
+
+            // Handle one piece: the 6 characters of a frame from its first prefix character (138
+            // after the shift), or what comes before the next one. A frame's missing rest waits
+            // for the next data event, and what follows a piece is handled after it.
+            int next = received.IndexOf((char)(138 - 48));
+            int end = next == 0 ? 6 : next < 0 ? received.Length : next;
+            if (end > received.Length) return;
+            char[] buffer = received.Substring(0, end).ToCharArray();
+            received = received.Substring(end);
 
             // Convert received signals to bytes
             byte[] bytes = new byte[buffer.Length];
@@ -242,11 +256,11 @@ namespace DuoPinball
                         // ( 1-5 / 5 ) * 100 = (20th, 40th, 60th, 80th, 100th)
                         int percent = bytes[3] - 47;
 
-                        // 1-5 multiplied by 512 gives us values between 512 and 2560,
+                        // 1-5 fifths of the full range gives us values between 6553 and 32768,
                         // however, we need - to represent the backward facing motion
-                        int axisvalue = percent * -512;
+                        int axisvalue = percent * -32768 / 5;
 
-                        Console.Write("          | Ball Launcher {0}\t   |     Right Stick Y Axis {1}  |\r", percent, axisvalue);
+                        Console.Write("          | Ball Launcher {0}\t   |     Right Stick Y Axis {1,6} |\r", percent, axisvalue);
 
                         controller.SetAxisValue(Xbox360Axis.RightThumbY, (short)axisvalue);
                     }
@@ -256,6 +270,8 @@ namespace DuoPinball
             }
             else if (debug == true)
             { Console.WriteLine("          | Garbage Received: {0}\r", t); }
+
+            if (received.Length > 0) DataReceivedHandler(sender, e);
         }
 
         public static void Log(string logMessage, TextWriter w)

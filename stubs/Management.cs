@@ -25,6 +25,11 @@ namespace System.Management
         public void Dispose() { }
     }
 
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
     public class ManagementObjectSearcher : IDisposable
     {
         static readonly string[] Columns = { "DeviceID", "PNPDeviceID", "Caption" };
@@ -32,7 +37,7 @@ namespace System.Management
 
         public ManagementObjectSearcher(string scope, string query) => this.query = query;
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match match = Regex.Match(query, @"^\s*SELECT\s+(.+?)\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!match.Success || !match.Groups[2].Value.Equals("Win32_SerialPort", StringComparison.OrdinalIgnoreCase))
@@ -50,10 +55,11 @@ namespace System.Management
             try { lines = File.ReadAllLines(path); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { throw new ManagementException(e.Message); }
 
-            return lines.Where(line => line.Trim().Length > 0)
+            var results = new ManagementObjectCollection();
+            results.AddRange(lines.Where(line => line.Trim().Length > 0)
                 .Select(line => line.Split('\t'))
-                .Select(fields => new ManagementObject(selected.ToDictionary(i => Columns[i], i => (object)fields[i])))
-                .ToList();
+                .Select(fields => new ManagementObject(selected.ToDictionary(i => Columns[i], i => (object)fields[i]))));
+            return results;
         }
 
         public void Dispose() { }

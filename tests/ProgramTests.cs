@@ -82,9 +82,10 @@ namespace DuoPinball.Tests
             using var controller = StartController();
             using var program = Program(Controller);
             program.Expect(program.Output, "Connected!");
-            controller.Send("lrbn");
+            // The last frame, left flipper, is sent a byte at a time, each byte its own data event.
+            controller.Send("lrbnZ?\u0001\u0001\0\0");
             program.Expect(program.Error, AtRest + "LeftTrigger 255\nRightTrigger 0\nRightTrigger 255\nLeftTrigger 0\n"
-                + "LeftTrigger 255\nRightTrigger 255\nLeftTrigger 0\nRightTrigger 0\n");
+                + "LeftTrigger 255\nRightTrigger 255\nLeftTrigger 0\nRightTrigger 0\nLeftTrigger 255\nRightTrigger 0\n");
             program.Expect(program.Output, "| Left Flipper           | Left Trigger Fully Depressed  |",
                 "| Right Flipper          | Right Trigger Fully Depressed |",
                 "| Both Flippers          | Left & Right Triggers Pressed |",
@@ -97,9 +98,9 @@ namespace DuoPinball.Tests
             using var controller = StartController();
             using var program = Program(Controller);
             program.Expect(program.Output, "Connected!");
-            controller.Send("3x0");
-            program.Expect(program.Error, AtRest + "RightThumbY -1536\nRightThumbY 0\n");
-            program.Expect(program.Output, "| Ball Launcher 3\t   |     Right Stick Y Axis -1536  |",
+            controller.Send("5x0");
+            program.Expect(program.Error, AtRest + "RightThumbY -32768\nRightThumbY 0\n");
+            program.Expect(program.Output, "| Ball Launcher 5\t   |     Right Stick Y Axis -32768 |",
                 "| Ball Launcher Button   |     Right Stick Released      |");
         }
 
