@@ -248,7 +248,7 @@ namespace DuoPinball
                     {
                         Console.Write("          | Ball Launcher Button   |     Right Stick Released      |\r");
 
-                        controller.SetAxisValue(Xbox360Axis.RightThumbY, (short)0);
+                        controller.SetAxisValue(Xbox360Axis.RightThumbY, 0);
                     }
                     else
                     {
