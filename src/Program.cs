@@ -11,7 +11,7 @@ namespace DuoPinball
 {
     public class Program
     {
-        // Make controller o bject available to all functions
+        // Make controller object available to all functions
         static IXbox360Controller controller;
         public static int timer;
         public static bool debug = false;
